@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// Drives the program as its user and Chrome do. Its data and Mono registry live in a temporary
+// XDG_DATA_HOME and HOME, never the user's; the window tests need an X display and stubs/user32 on LD_LIBRARY_PATH.
+public class JobTests
+{
+  static readonly string Data = Path.Combine(Path.GetTempPath(), "focuslock-tests-" + Guid.NewGuid().ToString("N"));
+  static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FocusLock.exe");
+  static JobTests() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data); Environment.SetEnvironmentVariable("HOME", Data); }
+  public JobTests() { Assert.StartsWith(Data, Program.Folder); Directory.CreateDirectory(Program.Folder); foreach (string f in Directory.GetFiles(Program.Folder)) File.Delete(f); }
+
+  static Process Run(string program, string args) { return Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true }); }
+  static string Shell(string command) { using (Process p = Run("sh", "-c \"" + command + "\"")) { string s = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return s.Trim(); } }
+  static void Wait(Func<bool> done, int ms = 10000) { DateTime until = DateTime.Now.AddMilliseconds(ms); while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); } }
+  static Session Running(string app, Rules rules) { return new Session { Id = Guid.NewGuid().ToString(), Name = "Essay", App = app, Minutes = 5, Start = Program.Now, End = Program.Now + TimeSpan.FromMinutes(5).Ticks, Rules = rules }; }
+
+  // Host: each message is a 4-byte little-endian length, then the body.
+  static void Send(Process host, int size, byte[] body) { Stream s = host.StandardInput.BaseStream; s.Write(BitConverter.GetBytes(size), 0, 4); s.Write(body, 0, body.Length); s.Flush(); }
+  static byte[] Read(Stream s, int n) { byte[] b = new byte[n]; for (int got = 0, r; got < n; got += r) if ((r = s.Read(b, got, n - got)) == 0) throw new EndOfStreamException(); return b; }
+  static Dictionary<string, object> Ask(Process host)
+  {
+    Send(host, 2, Encoding.UTF8.GetBytes("{}"));
+    Stream s = host.StandardOutput.BaseStream;
+    return Program.Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Read(s, BitConverter.ToInt32(Read(s, 4), 0))));
+  }
+  static Dictionary<string, object> AskOnce(Session active) { Program.Save(new Desk { Active = active }); using (Process host = Run("mono", Exe + " chrome-extension://test/")) return Ask(host); }
+
+  // Window: controls are found as the user sees them, and a dialog opened by a click is handled
+  // by a timer that runs inside its modal loop (under Mono a MessageBox is an ordinary Form).
+  static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+  static T Named<T>(Control c, string text) where T : Control { return All(c).OfType<T>().First(x => x.Text == text); }
+  static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
+  static void Click(Control c, string text, Action<Form> dialog = null)
+  {
+    var timer = new System.Windows.Forms.Timer { Interval = 50 };
+    timer.Tick += (o, e) => { Form open = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal); if (open != null) { timer.Stop(); dialog(open); } };
+    if (dialog != null) timer.Start();
+    Named<Button>(c, text).PerformClick(); timer.Dispose();
+  }
+  static Action<Form> Answer(List<string> said, string button) { return box => { said.Add(Field<string>(box, "msgbox_text")); Named<Button>(box, button).PerformClick(); }; }
+  static DeskWindow Start(Desk desk, string app, List<string> said, string button = "OK")
+  {
+    DeskWindow window = new DeskWindow(desk); window.Show();
+    ComboBox apps = Field<ComboBox>(window, "apps");
+    if (app != null) { apps.Items.Add(app); apps.SelectedIndex = 0; }
+    Field<TextBox>(window, "task").Text = "Essay"; Click(window, "45m");
+    Click(window, "Start focus session", Answer(said, button)); return window;
+  }
+
+  [Fact]
+  public void StartWritesAndRegistersTheHostManifestAndOpensTheWindow()
+  {
+    string registered = Path.Combine(Data, ".mono", "registry", "CurrentUser", "software", "google", "chrome", "nativemessaginghosts", "site.focuslock.session", "values.xml");
+    using (Process app = Run("mono", Exe))
+    {
+      Wait(() => File.Exists(registered) && Shell("xdotool search --name '^Focus Lock$'") != string.Empty, 20000);
+      string manifestFile = Path.Combine(Program.Folder, "chrome-host.json");
+      var manifest = Program.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(manifestFile));
+      Assert.Equal(Exe, manifest["path"]); Assert.Equal("site.focuslock.session", manifest["name"]); Assert.Equal("stdio", manifest["type"]);
+      Assert.Contains(manifestFile, File.ReadAllText(registered));
+      Assert.NotEqual(string.Empty, Shell("xdotool search --name '^Focus Lock$'"));
+      app.Kill();
+    }
+  }
+
+  [Fact]
+  public void HostAnswersEachFramedMessageWithTheRunningSession()
+  {
+    Session active = Running("Chrome", new Rules { SingleTab = true, AllowSites = false, SitesAllowed = "docs.rs", SitesBlocked = "Example.com; news.example.com,example.com" });
+    Program.Save(new Desk { Active = active });
+    using (Process host = Run("mono", Exe + " chrome-extension://test/"))
+    {
+      var reply = Ask(host);
+      Assert.True(DateTime.UtcNow - File.GetLastWriteTimeUtc(Path.Combine(Program.Folder, "chrome.ready")) < TimeSpan.FromSeconds(5));
+      Assert.Equal(true, reply["active"]); Assert.Equal(active.Id, reply["id"]); Assert.Equal(true, reply["lockTab"]); Assert.Equal(true, reply["filter"]); Assert.Equal(false, reply["allow"]);
+      Assert.Equal(new DateTimeOffset(active.End, TimeSpan.Zero).ToUnixTimeMilliseconds(), Convert.ToInt64(reply["end"]));
+      Assert.Equal(new object[] { "example.com", "news.example.com" }, reply["sites"]);
+      Assert.Equal(true, Ask(host)["active"]);
+      Send(host, 0, new byte[0]); Assert.True(host.WaitForExit(5000));
+    }
+  }
+
+  [Fact]
+  public void HostSendsTheListOfTheSiteModeAndLocksOnlyChrome()
+  {
+    var reply = AskOnce(Running("code", new Rules { SingleTab = true, SitesAllowed = "docs.rs", SitesBlocked = "example.com" }));
+    Assert.Equal(new object[] { "docs.rs" }, reply["sites"]); Assert.Equal(false, reply["lockTab"]);
+    Session over = Running("chrome", new Rules()); over.End = Program.Now - 1;
+    Assert.Equal("{\"active\":false}", Program.Json.Serialize(AskOnce(over)));
+    Assert.Equal("{\"active\":false}", Program.Json.Serialize(AskOnce(null)));
+  }
+
+  [Fact]
+  public void HostEndsOnASizeOutsideItsLimitsOrAShortRead()
+  {
+    Program.Save(new Desk());
+    foreach (int size in new[] { 0, 4097, -1, 10 })
+      using (Process host = Run("mono", Exe + " chrome-extension://test/"))
+      {
+        Assert.Equal(false, Ask(host)["active"]);
+        Send(host, size, new byte[Math.Max(0, Math.Min(size, 4096) - 7)]); host.StandardInput.Close();
+        Assert.True(host.WaitForExit(5000)); Assert.Equal(string.Empty, host.StandardOutput.ReadToEnd());
+      }
+    using (Process host = Run("mono", Exe + " chrome-extension://test/")) { Send(host, 4096, new byte[4096]); Assert.Equal(4, Read(host.StandardOutput.BaseStream, 4).Length); }
+  }
+
+  [Fact]
+  public void ItemsSplitTrimLowercaseAndMerge()
+  {
+    Assert.Equal(new[] { "github.com", "docs.rs" }, Program.Items(" GitHub.com;\r\ngithub.com, docs.rs,, "));
+    Assert.Empty(Program.Items(null));
+  }
+}
