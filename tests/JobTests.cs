@@ -47,9 +47,11 @@ public class JobTests
     Named<Button>(c, text).PerformClick(); timer.Dispose();
   }
   static Action<Form> Answer(List<string> said, string button) { return box => { said.Add(Field<string>(box, "msgbox_text")); Named<Button>(box, button).PerformClick(); }; }
+  // The program has one window for its lifetime; here each test's window stops its ticker when disposed.
+  static DeskWindow Show(Desk desk) { DeskWindow window = new DeskWindow(desk); window.Disposed += (o, e) => Field<System.Windows.Forms.Timer>(window, "ticker").Stop(); window.Show(); return window; }
   static DeskWindow Start(Desk desk, string app, List<string> said, string button = "OK")
   {
-    DeskWindow window = new DeskWindow(desk); window.Show();
+    DeskWindow window = Show(desk);
     ComboBox apps = Field<ComboBox>(window, "apps");
     if (app != null) { apps.Items.Add(app); apps.SelectedIndex = 0; }
     Field<TextBox>(window, "task").Text = "Essay"; Click(window, "45m");
@@ -111,6 +113,113 @@ public class JobTests
         Assert.True(host.WaitForExit(5000)); Assert.Equal(string.Empty, host.StandardOutput.ReadToEnd());
       }
     using (Process host = Run("mono", Exe + " chrome-extension://test/")) { Send(host, 4096, new byte[4096]); Assert.Equal(4, Read(host.StandardOutput.BaseStream, 4).Length); }
+  }
+
+  [Fact]
+  public void StartSavesTheSessionWithACopyOfTheRulesAndCountsDown()
+  {
+    Desk desk = new Desk(); desk.Options.FilterApps = false; var said = new List<string>();
+    using (DeskWindow window = Start(desk, "sleep", said))
+    {
+      Assert.Single(said); Assert.StartsWith("Stay with sleep for 45 minutes?", said[0]);
+      Session active = Program.Read().Active;
+      Assert.Equal("Essay", active.Name); Assert.Equal("sleep", active.App); Assert.Equal(45, active.Minutes);
+      Assert.Equal(TimeSpan.FromMinutes(45).Ticks, active.End - active.Start); Assert.NotSame(desk.Options, desk.Active.Rules);
+      Assert.True(window.TopMost); Assert.Equal("Focus app · sleep", All(window).OfType<Label>().Last(l => l.Text.StartsWith("Focus app")).Text);
+      Wait(() => Field<Label>(window, "clock").Text == "44:59"); Assert.Equal("44:59", Field<Label>(window, "clock").Text);
+    }
+  }
+
+  [Fact]
+  public void StartRefusesWithoutAnAppOrWhenBrowserRulesMeetASilentExtension()
+  {
+    var said = new List<string>();
+    using (Start(new Desk(), null, said)) Assert.StartsWith("Open the app you want", said[0]);
+    Desk desk = new Desk(); desk.Options.SitesAllowed = "docs.rs";
+    using (Start(desk, "sleep", said)) Assert.StartsWith("Open Chrome and enable", said[1]);
+    desk.Options.SitesAllowed = string.Empty; desk.Options.SingleTab = true;
+    using (Start(desk, "chrome", said)) Assert.StartsWith("Open Chrome and enable", said[2]);
+    File.WriteAllText(Path.Combine(Program.Folder, "chrome.ready"), string.Empty);
+    using (Start(desk, "chrome", said, "Cancel")) Assert.EndsWith("Chrome will close every other tab in this profile.", said[3]);
+    Assert.Null(desk.Active); Assert.False(File.Exists(Program.FileName));
+  }
+
+  [Fact]
+  public void RunningSessionRefusesACloseAndPushesAwayAppsTheRulesDoNotAllow()
+  {
+    foreach (var rule in new[] { Tuple.Create(true, "", true), Tuple.Create(true, "XTerm", false), Tuple.Create(false, "xterm", true), Tuple.Create(false, "", false) })
+    {
+      Desk desk = new Desk(); desk.Options.AllowApps = rule.Item1; desk.Options.AppsAllowed = desk.Options.AppsBlocked = rule.Item2;
+      using (DeskWindow window = Start(desk, "sleep", new List<string>()))
+      using (Process xterm = Process.Start("xterm"))
+      {
+        window.Close(); Assert.True(window.Visible);
+        string id = Shell("xdotool search --sync --pid " + xterm.Id + " | head -1"); Shell("xdotool windowfocus " + id);
+        Wait(() => false, 1200);
+        Assert.Equal(rule.Item3, Shell("xwininfo -id " + id).Contains("IsUnMapped")); xterm.Kill();
+      }
+    }
+  }
+
+  [Fact]
+  public void SessionEndsIntoTheHistoryAndTheReviewNoteLandsOnItsRecord()
+  {
+    Desk desk = new Desk(); desk.History.Add(new Record { Session = Running("code", new Rules()) }); desk.Options.Sound = "Bell";
+    using (DeskWindow window = Start(desk, "sleep", new List<string>()))
+    {
+      Session active = desk.Active; active.End = Program.Now;
+      Wait(() => desk.Active == null);
+      Assert.Same(active, desk.History[0].Session); Assert.Equal(active.Id, desk.Review); Assert.Equal(active.Id, Program.Read().Review);
+      Named<Label>(window, "What did you accomplish?"); Field<TextBox>(window, "note").Text = "Wrote the outline"; Click(window, "Save");
+      Desk saved = Program.Read();
+      Assert.Null(saved.Review); Assert.Equal("Wrote the outline", saved.History[0].Note); Assert.Equal(string.Empty, saved.History[1].Note);
+      Assert.Contains(All(window).OfType<Label>(), l => l.Text.EndsWith("Essay · 45m · sleep\nWrote the outline"));
+      Assert.NotNull(Named<Button>(window, "Start focus session"));
+    }
+  }
+
+  [Fact]
+  public void HistoryCountsTodaysSessionsTowardTheGoalAndListsTheNewestThirty()
+  {
+    Desk desk = new Desk();
+    for (int i = 0; i < 35; i++) { Session s = Running("code", new Rules()); s.Name = "S" + i; s.End -= TimeSpan.FromDays(i < 2 ? 0 : 2).Ticks; desk.History.Add(new Record { Session = s, Note = i == 0 ? "done" : string.Empty }); }
+    using (DeskWindow window = Show(desk))
+    {
+      var labels = All(window).OfType<Label>().Select(l => l.Text).ToList();
+      Assert.Contains("Daily goal 2/4   ·   Total 35", labels);
+      Assert.Equal(30, labels.Count(t => t.Contains(" · S"))); Assert.Contains(labels, t => t.Contains(" · S0 · 5m · code\ndone")); Assert.Contains(labels, t => t.Contains(" · S29 · ")); Assert.DoesNotContain(labels, t => t.Contains(" · S30 · "));
+    }
+  }
+
+  [Fact]
+  public void SettingsSavePersistsAndHandsOnlyTheAppFilterToARunningSession()
+  {
+    Desk desk = new Desk();
+    using (DeskWindow window = Show(desk))
+    {
+      Click(window, "Settings", form => { Named<CheckBox>(form, "Filter apps").Checked = false; All(form).OfType<NumericUpDown>().ElementAt(1).Value = 6; form.Close(); });
+      Assert.True(desk.Options.FilterApps); Assert.False(File.Exists(Program.FileName));
+      Click(window, "Settings", form =>
+      {
+        Named<CheckBox>(form, "Filter apps").Checked = false; All(form).OfType<TextBox>().ElementAt(2).Text = "docs.rs"; Click(form, "Add collection");
+        All(form).OfType<NumericUpDown>().ElementAt(0).Value = 15; All(form).OfType<NumericUpDown>().ElementAt(1).Value = 6; Click(form, "Save settings");
+      });
+      Rules saved = Program.Read().Options;
+      Assert.False(saved.FilterApps); Assert.Equal(6, saved.Goal); Assert.Equal(15, Field<NumericUpDown>(window, "duration").Value);
+      Assert.Equal("docs.rs, wikipedia.org, wikimedia.org, doi.org, crossref.org, semanticscholar.org, arxiv.org, jstor.org", saved.SitesAllowed);
+    }
+    desk.Active = Running("sleep", new Rules());
+    using (DeskWindow window = Show(desk))
+    {
+      Click(window, "Settings", form =>
+      {
+        Named<CheckBox>(form, "Filter apps").Checked = true; Named<CheckBox>(form, "Use app allow list (off uses block list)").Checked = false;
+        All(form).OfType<TextBox>().ElementAt(1).Text = "steam"; All(form).OfType<TextBox>().ElementAt(3).Text = "reddit.com"; Named<CheckBox>(form, "Keep timer above other windows").Checked = false; Click(form, "Save settings");
+      });
+    }
+    Rules running = Program.Read().Active.Rules;
+    Assert.True(running.FilterApps); Assert.False(running.AllowApps); Assert.Equal("steam", running.AppsBlocked);
+    Assert.Equal(string.Empty, running.SitesBlocked); Assert.True(running.Floating); Assert.Equal("reddit.com", desk.Options.SitesBlocked);
   }
 
   [Fact]
