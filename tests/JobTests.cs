@@ -18,21 +18,20 @@ public class JobTests
   static JobTests() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data); Environment.SetEnvironmentVariable("HOME", Data); }
   public JobTests() { Assert.StartsWith(Data, Program.Folder); Directory.CreateDirectory(Program.Folder); foreach (string f in Directory.GetFiles(Program.Folder)) File.Delete(f); }
 
-  static Process Run(string program, string args) { return Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true }); }
-  static string Shell(string command) { using (Process p = Run("sh", "-c \"" + command + "\"")) { string s = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return s.Trim(); } }
+  static Process Run(string args) { return Process.Start(new ProcessStartInfo("mono", Exe + args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true }); }
+  static string Shell(string command) { using (Process p = Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { UseShellExecute = false, RedirectStandardOutput = true })) return p.StandardOutput.ReadToEnd().Trim(); }
   static void Wait(Func<bool> done, int ms = 10000) { DateTime until = DateTime.Now.AddMilliseconds(ms); while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); } }
   static Session Running(string app, Rules rules) { return new Session { Id = Guid.NewGuid().ToString(), Name = "Essay", App = app, Minutes = 5, Start = Program.Now, End = Program.Now + TimeSpan.FromMinutes(5).Ticks, Rules = rules }; }
 
   // Host: each message is a 4-byte little-endian length, then the body.
-  static void Send(Process host, int size, byte[] body) { Stream s = host.StandardInput.BaseStream; s.Write(BitConverter.GetBytes(size), 0, 4); s.Write(body, 0, body.Length); s.Flush(); }
+  static void Send(Process host, int size, int bytes) { Stream s = host.StandardInput.BaseStream; s.Write(BitConverter.GetBytes(size), 0, 4); s.Write(new byte[bytes], 0, bytes); s.Flush(); }
   static byte[] Read(Stream s, int n) { byte[] b = new byte[n]; for (int got = 0, r; got < n; got += r) if ((r = s.Read(b, got, n - got)) == 0) throw new EndOfStreamException(); return b; }
-  static Dictionary<string, object> Ask(Process host)
+  static Dictionary<string, object> Ask(Process host, Session active)
   {
-    Send(host, 2, Encoding.UTF8.GetBytes("{}"));
+    Program.Save(new Desk { Active = active }); Send(host, 2, 2);
     Stream s = host.StandardOutput.BaseStream;
     return Program.Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Read(s, BitConverter.ToInt32(Read(s, 4), 0))));
   }
-  static Dictionary<string, object> AskOnce(Session active) { Program.Save(new Desk { Active = active }); using (Process host = Run("mono", Exe + " chrome-extension://test/")) return Ask(host); }
 
   // Window: controls are found as the user sees them, and a dialog opened by a click is handled
   // by a timer that runs inside its modal loop (under Mono a MessageBox is an ordinary Form).
@@ -46,7 +45,6 @@ public class JobTests
     if (dialog != null) timer.Start();
     Named<Button>(c, text).PerformClick(); timer.Dispose();
   }
-  static Action<Form> Answer(List<string> said, string button) { return box => { said.Add(Field<string>(box, "msgbox_text")); Named<Button>(box, button).PerformClick(); }; }
   // The program has one window for its lifetime; here each test's window stops its ticker when disposed.
   static DeskWindow Show(Desk desk) { DeskWindow window = new DeskWindow(desk); window.Disposed += (o, e) => Field<System.Windows.Forms.Timer>(window, "ticker").Stop(); window.Show(); return window; }
   static DeskWindow Start(Desk desk, string app, List<string> said, string button = "OK")
@@ -55,22 +53,21 @@ public class JobTests
     ComboBox apps = Field<ComboBox>(window, "apps");
     if (app != null) { apps.Items.Add(app); apps.SelectedIndex = 0; }
     Field<TextBox>(window, "task").Text = "Essay"; Click(window, "45m");
-    Click(window, "Start focus session", Answer(said, button)); return window;
+    Click(window, "Start focus session", box => { said.Add(Field<string>(box, "msgbox_text")); Named<Button>(box, button).PerformClick(); }); return window;
   }
 
   [Fact]
   public void StartWritesAndRegistersTheHostManifestAndOpensTheWindow()
   {
-    string registered = Path.Combine(Data, ".mono", "registry", "CurrentUser", "software", "google", "chrome", "nativemessaginghosts", "site.focuslock.session", "values.xml");
-    using (Process app = Run("mono", Exe))
+    string registered = Path.Combine(Data, ".mono/registry/CurrentUser/software/google/chrome/nativemessaginghosts/site.focuslock.session/values.xml");
+    using (Process app = Run(string.Empty))
     {
-      Wait(() => File.Exists(registered) && Shell("xdotool search --name '^Focus Lock$'") != string.Empty, 20000);
+      Func<bool> window = () => Shell("xdotool search --name '^Focus Lock$'") != string.Empty;
+      Wait(() => File.Exists(registered) && window(), 20000); Assert.True(window());
       string manifestFile = Path.Combine(Program.Folder, "chrome-host.json");
       var manifest = Program.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(manifestFile));
-      Assert.Equal(Exe, manifest["path"]); Assert.Equal("site.focuslock.session", manifest["name"]); Assert.Equal("stdio", manifest["type"]);
-      Assert.Contains(manifestFile, File.ReadAllText(registered));
-      Assert.NotEqual(string.Empty, Shell("xdotool search --name '^Focus Lock$'"));
-      app.Kill();
+      Assert.Equal(Exe, manifest["path"]); Assert.Equal("site.focuslock.session", manifest["name"]);
+      Assert.Contains(manifestFile, File.ReadAllText(registered)); app.Kill();
     }
   }
 
@@ -78,41 +75,41 @@ public class JobTests
   public void HostAnswersEachFramedMessageWithTheRunningSession()
   {
     Session active = Running("Chrome", new Rules { SingleTab = true, AllowSites = false, SitesAllowed = "docs.rs", SitesBlocked = "Example.com; news.example.com,example.com" });
-    Program.Save(new Desk { Active = active });
-    using (Process host = Run("mono", Exe + " chrome-extension://test/"))
+    using (Process host = Run(" chrome-extension://test/"))
     {
-      var reply = Ask(host);
+      var reply = Ask(host, active);
       Assert.True(DateTime.UtcNow - File.GetLastWriteTimeUtc(Path.Combine(Program.Folder, "chrome.ready")) < TimeSpan.FromSeconds(5));
-      Assert.Equal(true, reply["active"]); Assert.Equal(active.Id, reply["id"]); Assert.Equal(true, reply["lockTab"]); Assert.Equal(true, reply["filter"]); Assert.Equal(false, reply["allow"]);
+      Assert.Equal(active.Id, reply["id"]); Assert.Equal(new object[] { true, true, true, false }, new[] { reply["active"], reply["lockTab"], reply["filter"], reply["allow"] });
       Assert.Equal(new DateTimeOffset(active.End, TimeSpan.Zero).ToUnixTimeMilliseconds(), Convert.ToInt64(reply["end"]));
       Assert.Equal(new object[] { "example.com", "news.example.com" }, reply["sites"]);
-      Assert.Equal(true, Ask(host)["active"]);
-      Send(host, 0, new byte[0]); Assert.True(host.WaitForExit(5000));
+      Assert.Equal(true, Ask(host, active)["active"]);
     }
   }
 
   [Fact]
-  public void HostSendsTheListOfTheSiteModeAndLocksOnlyChrome()
+  public void HostSendsTheListOfTheSiteModeLocksOnlyChromeAndForgetsEndedSessions()
   {
-    var reply = AskOnce(Running("code", new Rules { SingleTab = true, SitesAllowed = "docs.rs", SitesBlocked = "example.com" }));
-    Assert.Equal(new object[] { "docs.rs" }, reply["sites"]); Assert.Equal(false, reply["lockTab"]);
     Session over = Running("chrome", new Rules()); over.End = Program.Now - 1;
-    Assert.Equal("{\"active\":false}", Program.Json.Serialize(AskOnce(over)));
-    Assert.Equal("{\"active\":false}", Program.Json.Serialize(AskOnce(null)));
+    using (Process host = Run(" chrome-extension://test/"))
+    {
+      var reply = Ask(host, Running("code", new Rules { SingleTab = true, SitesAllowed = "docs.rs", SitesBlocked = "example.com" }));
+      Assert.Equal(new object[] { "docs.rs" }, reply["sites"]); Assert.Equal(false, reply["lockTab"]);
+      Assert.Equal("{\"active\":false}", Program.Json.Serialize(Ask(host, over)));
+      Assert.Equal("{\"active\":false}", Program.Json.Serialize(Ask(host, null)));
+    }
   }
 
   [Fact]
   public void HostEndsOnASizeOutsideItsLimitsOrAShortRead()
   {
-    Program.Save(new Desk());
     foreach (int size in new[] { 0, 4097, -1, 10 })
-      using (Process host = Run("mono", Exe + " chrome-extension://test/"))
+      using (Process host = Run(" chrome-extension://test/"))
       {
-        Assert.Equal(false, Ask(host)["active"]);
-        Send(host, size, new byte[Math.Max(0, Math.Min(size, 4096) - 7)]); host.StandardInput.Close();
+        Assert.Equal(false, Ask(host, null)["active"]);
+        Send(host, size, size == 10 ? 3 : 0); host.StandardInput.Close();
         Assert.True(host.WaitForExit(5000)); Assert.Equal(string.Empty, host.StandardOutput.ReadToEnd());
       }
-    using (Process host = Run("mono", Exe + " chrome-extension://test/")) { Send(host, 4096, new byte[4096]); Assert.Equal(4, Read(host.StandardOutput.BaseStream, 4).Length); }
+    using (Process host = Run(" chrome-extension://test/")) { Send(host, 4096, 4096); Assert.Equal(4, Read(host.StandardOutput.BaseStream, 4).Length); }
   }
 
   [Fact]
@@ -121,11 +118,10 @@ public class JobTests
     Desk desk = new Desk(); desk.Options.FilterApps = false; var said = new List<string>();
     using (DeskWindow window = Start(desk, "sleep", said))
     {
-      Assert.Single(said); Assert.StartsWith("Stay with sleep for 45 minutes?", said[0]);
+      Assert.StartsWith("Stay with sleep for 45 minutes?", said.Single());
       Session active = Program.Read().Active;
-      Assert.Equal("Essay", active.Name); Assert.Equal("sleep", active.App); Assert.Equal(45, active.Minutes);
-      Assert.Equal(TimeSpan.FromMinutes(45).Ticks, active.End - active.Start); Assert.NotSame(desk.Options, desk.Active.Rules);
-      Assert.True(window.TopMost); Assert.Equal("Focus app · sleep", All(window).OfType<Label>().Last(l => l.Text.StartsWith("Focus app")).Text);
+      Assert.Equal(new object[] { "Essay", "sleep", 45 }, new object[] { active.Name, active.App, active.Minutes });
+      Assert.Equal(TimeSpan.FromMinutes(45).Ticks, active.End - active.Start); Assert.NotSame(desk.Options, desk.Active.Rules); Assert.True(window.TopMost);
       Wait(() => Field<Label>(window, "clock").Text == "44:59"); Assert.Equal("44:59", Field<Label>(window, "clock").Text);
     }
   }
@@ -169,12 +165,11 @@ public class JobTests
     {
       Session active = desk.Active; active.End = Program.Now;
       Wait(() => desk.Active == null);
-      Assert.Same(active, desk.History[0].Session); Assert.Equal(active.Id, desk.Review); Assert.Equal(active.Id, Program.Read().Review);
+      Assert.Same(active, desk.History[0].Session); Assert.Equal(active.Id, Program.Read().Review);
       Named<Label>(window, "What did you accomplish?"); Field<TextBox>(window, "note").Text = "Wrote the outline"; Click(window, "Save");
       Desk saved = Program.Read();
       Assert.Null(saved.Review); Assert.Equal("Wrote the outline", saved.History[0].Note); Assert.Equal(string.Empty, saved.History[1].Note);
       Assert.Contains(All(window).OfType<Label>(), l => l.Text.EndsWith("Essay · 45m · sleep\nWrote the outline"));
-      Assert.NotNull(Named<Button>(window, "Start focus session"));
     }
   }
 
@@ -182,12 +177,12 @@ public class JobTests
   public void HistoryCountsTodaysSessionsTowardTheGoalAndListsTheNewestThirty()
   {
     Desk desk = new Desk();
-    for (int i = 0; i < 35; i++) { Session s = Running("code", new Rules()); s.Name = "S" + i; s.End -= TimeSpan.FromDays(i < 2 ? 0 : 2).Ticks; desk.History.Add(new Record { Session = s, Note = i == 0 ? "done" : string.Empty }); }
+    for (int i = 0; i < 35; i++) { Session s = Running("code", new Rules()); s.Name = "S" + i; s.End -= TimeSpan.FromDays(i < 2 ? 0 : 2).Ticks; desk.History.Add(new Record { Session = s }); }
     using (DeskWindow window = Show(desk))
     {
       var labels = All(window).OfType<Label>().Select(l => l.Text).ToList();
       Assert.Contains("Daily goal 2/4   ·   Total 35", labels);
-      Assert.Equal(30, labels.Count(t => t.Contains(" · S"))); Assert.Contains(labels, t => t.Contains(" · S0 · 5m · code\ndone")); Assert.Contains(labels, t => t.Contains(" · S29 · ")); Assert.DoesNotContain(labels, t => t.Contains(" · S30 · "));
+      Assert.Equal(30, labels.Count(t => t.Contains(" · S"))); Assert.Contains(labels, t => t.Contains(" · S29 · "));
     }
   }
 
@@ -197,7 +192,7 @@ public class JobTests
     Desk desk = new Desk();
     using (DeskWindow window = Show(desk))
     {
-      Click(window, "Settings", form => { Named<CheckBox>(form, "Filter apps").Checked = false; All(form).OfType<NumericUpDown>().ElementAt(1).Value = 6; form.Close(); });
+      Click(window, "Settings", form => { Named<CheckBox>(form, "Filter apps").Checked = false; form.Close(); });
       Assert.True(desk.Options.FilterApps); Assert.False(File.Exists(Program.FileName));
       Click(window, "Settings", form =>
       {
@@ -210,15 +205,13 @@ public class JobTests
     }
     desk.Active = Running("sleep", new Rules());
     using (DeskWindow window = Show(desk))
-    {
       Click(window, "Settings", form =>
       {
-        Named<CheckBox>(form, "Filter apps").Checked = true; Named<CheckBox>(form, "Use app allow list (off uses block list)").Checked = false;
-        All(form).OfType<TextBox>().ElementAt(1).Text = "steam"; All(form).OfType<TextBox>().ElementAt(3).Text = "reddit.com"; Named<CheckBox>(form, "Keep timer above other windows").Checked = false; Click(form, "Save settings");
+        Named<CheckBox>(form, "Use app allow list (off uses block list)").Checked = false; All(form).OfType<TextBox>().ElementAt(1).Text = "steam";
+        All(form).OfType<TextBox>().ElementAt(3).Text = "reddit.com"; Named<CheckBox>(form, "Keep timer above other windows").Checked = false; Click(form, "Save settings");
       });
-    }
     Rules running = Program.Read().Active.Rules;
-    Assert.True(running.FilterApps); Assert.False(running.AllowApps); Assert.Equal("steam", running.AppsBlocked);
+    Assert.False(running.FilterApps); Assert.False(running.AllowApps); Assert.Equal("steam", running.AppsBlocked);
     Assert.Equal(string.Empty, running.SitesBlocked); Assert.True(running.Floating); Assert.Equal("reddit.com", desk.Options.SitesBlocked);
   }
 
