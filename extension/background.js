@@ -20,15 +20,15 @@ function check(tab) { if (blocked(tab.pendingUrl || tab.url)) chrome.tabs.update
 
 function locked(tab) { return live() && session.lockTab && lockedId === session.id && tab.id !== startTab; }
 
+function guard(tab) { if (locked(tab)) chrome.tabs.remove(tab.id); else check(tab); }
+
 async function apply() {
   if (!live()) return;
   if (session.lockTab && lockedId !== session.id) {
     const [tab] = await chrome.tabs.query({ active: true, lastFocusedWindow: true });
     lockedId = session.id; startTab = tab ? tab.id : null;
   }
-  for (const tab of await chrome.tabs.query({})) {
-    if (locked(tab)) chrome.tabs.remove(tab.id); else check(tab);
-  }
+  for (const tab of await chrome.tabs.query({})) guard(tab);
 }
 
 function connect() {
@@ -38,7 +38,7 @@ function connect() {
   port.postMessage({ ping: true });
 }
 
-chrome.tabs.onCreated.addListener(tab => { if (locked(tab)) chrome.tabs.remove(tab.id); else check(tab); });
+chrome.tabs.onCreated.addListener(guard);
 chrome.tabs.onUpdated.addListener((id, change, tab) => { if (change.url) check(tab); });
 chrome.runtime.onStartup.addListener(() => port || connect());
 chrome.runtime.onInstalled.addListener(() => port || connect());

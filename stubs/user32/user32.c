@@ -31,8 +31,8 @@ Window GetForegroundWindow(void)
 /* Writes the window's _NET_WM_PID, or 0 when it has none. */
 unsigned int GetWindowThreadProcessId(Window w, unsigned int *pid)
 {
-  *pid = 0;
-  XErrorHandler previous = Open(); if (!display || !w) return 0;
+  *pid = 0; if (!w) return 0;
+  XErrorHandler previous = Open(); if (!display) return 0;
   Atom type; int format; unsigned long count, after; unsigned char *data = NULL;
   if (XGetWindowProperty(display, w, XInternAtom(display, "_NET_WM_PID", False), 0, 1, False, XA_CARDINAL, &type, &format, &count, &after, &data) == Success && data)
   {
