@@ -121,7 +121,7 @@ internal class Program
         {
           active = true,
           id = active.Id,
-          end = (active.End - 621355968000000000L) / 10000L,
+          end = (active.End - 621355968000000000L) / TimeSpan.TicksPerMillisecond,
           lockTab = r.SingleTab && active.App.Equals("chrome", StringComparison.OrdinalIgnoreCase),
           filter = r.FilterSites,
           allow = r.AllowSites,
