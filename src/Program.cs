@@ -153,8 +153,7 @@ internal class Program
       Application.SetCompatibleTextRenderingDefault(false);
       try
       {
-        string source = AppDomain.CurrentDomain.BaseDirectory;
-        var manifest = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(source, "host.template.json")));
+        var manifest = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.template.json")));
         // The template's path is replaced with this executable so the registered manifest follows
         // wherever the app is run from.
         manifest["path"] = Application.ExecutablePath;
